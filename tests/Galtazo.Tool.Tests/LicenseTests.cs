@@ -35,9 +35,6 @@ namespace Galtazo.Tool.Tests
                 key.SetValue(name, value, kind);
             }
         }
-
-        protected static string ForgedKey() =>
-            $"buyer@example.com|{LicenseManager.GetHardwareFingerprint()}|2099-12-31|{Convert.ToBase64String(new byte[256])}";
     }
 
     public class LicenseManagerTests : LicenseStateTest
@@ -107,11 +104,12 @@ namespace Galtazo.Tool.Tests
         [Fact]
         public void ActivationRefusesKeysWithoutVendorSignatureAndStoresNothing()
         {
+            string forgedKey = $"buyer@example.com|{LicenseManager.GetHardwareFingerprint()}|2099-12-31|{Convert.ToBase64String(new byte[256])}";
             string formatError = LicenseManager.ValidateAndStoreLicense("").ErrorMessage;
             Assert.Equal(formatError, LicenseManager.ValidateAndStoreLicense("garbage").ErrorMessage);
             Assert.Equal(formatError, LicenseManager.ValidateAndStoreLicense("a@b.c|FP|2099-12-31|not base64!").ErrorMessage);
 
-            LicenseValidationResult forged = LicenseManager.ValidateAndStoreLicense(ForgedKey());
+            LicenseValidationResult forged = LicenseManager.ValidateAndStoreLicense(forgedKey);
             Assert.False(forged.IsValid);
             Assert.NotEqual(formatError, forged.ErrorMessage);
             Assert.Contains("signature", forged.ErrorMessage);
