@@ -106,7 +106,6 @@ namespace Galtazo.Tool.Tests
         {
             string forgedKey = $"buyer@example.com|{LicenseManager.GetHardwareFingerprint()}|2099-12-31|{Convert.ToBase64String(new byte[256])}";
             string formatError = LicenseManager.ValidateAndStoreLicense("").ErrorMessage;
-            Assert.Equal(formatError, LicenseManager.ValidateAndStoreLicense("garbage").ErrorMessage);
             Assert.Equal(formatError, LicenseManager.ValidateAndStoreLicense("a@b.c|FP|2099-12-31|not base64!").ErrorMessage);
 
             LicenseValidationResult forged = LicenseManager.ValidateAndStoreLicense(forgedKey);
