@@ -141,7 +141,7 @@ namespace Galtazo.Tool.Forms
 
             // Buttons
             int buttonsTop = 320;
-            int buttonSize = 36;
+            int buttonHeight = 36;
             int margin = 16;
             int buttonWidth = 140;
 
@@ -150,7 +150,7 @@ namespace Galtazo.Tool.Forms
                 Name = "StartTrialButton",
                 Text = "Start 30-Day Trial",
                 Location = new System.Drawing.Point(30, buttonsTop),
-                Size = new System.Drawing.Size(buttonWidth, buttonSize),
+                Size = new System.Drawing.Size(buttonWidth, buttonHeight),
                 BackColor = System.Drawing.Color.FromArgb(0, 200, 83),
                 ForeColor = System.Drawing.Color.White,
                 FlatStyle = FlatStyle.Flat,
@@ -164,7 +164,7 @@ namespace Galtazo.Tool.Forms
             {
                 Text = "Activate License",
                 Location = new System.Drawing.Point(30 + buttonWidth + margin, buttonsTop),
-                Size = new System.Drawing.Size(buttonWidth, buttonSize),
+                Size = new System.Drawing.Size(buttonWidth, buttonHeight),
                 BackColor = System.Drawing.Color.FromArgb(33, 150, 243),
                 ForeColor = System.Drawing.Color.White,
                 FlatStyle = FlatStyle.Flat,
@@ -179,7 +179,7 @@ namespace Galtazo.Tool.Forms
                 Name = "DeactivateButton",
                 Text = "Deactivate/Transfer License",
                 Location = new System.Drawing.Point(30 + 2 * (buttonWidth + margin), buttonsTop),
-                Size = new System.Drawing.Size(buttonWidth, buttonSize),
+                Size = new System.Drawing.Size(buttonWidth, buttonHeight),
                 BackColor = System.Drawing.Color.FromArgb(229, 57, 53),
                 ForeColor = System.Drawing.Color.White,
                 FlatStyle = FlatStyle.Flat,
