@@ -280,7 +280,7 @@ namespace Galtazo.Tool.Forms
                         // Full license
                         deactivateButton.Enabled = true;
                         currentLicenseLabel.Text =
-                            $"Status: Valid License\n" +
+                            "Status: Valid License\n" +
                             $"Expires: {licenseInfo.ExpirationDate?.ToString("MMMM dd, yyyy")}\n" +
                             $"Email: {licenseInfo.CustomerEmail}";
                         currentLicenseLabel.ForeColor = System.Drawing.Color.Green;
@@ -305,7 +305,7 @@ namespace Galtazo.Tool.Forms
                     else if (!trialInfo.IsActive)
                     {
                         currentLicenseLabel.Text =
-                            $"Status: No License\n" +
+                            "Status: No License\n" +
                             $"Trial Status: Available ({TRIAL_DAYS} days)";
                         currentLicenseLabel.ForeColor = System.Drawing.Color.Red;
                         startTrialButton.Enabled = true;
@@ -376,11 +376,11 @@ namespace Galtazo.Tool.Forms
                 var statusLabelControl = this.Controls.Find("StatusLabel", true)[0] as Label;
                 if (statusLabelControl != null)
                 {
-                    statusLabelControl.Text = $"30-day trial started successfully!";
+                    statusLabelControl.Text = "30-day trial started successfully!";
                     statusLabelControl.ForeColor = System.Drawing.Color.Green;
                 }
                 LoadLicenseInfo();
-                MessageBox.Show($"30-day trial started successfully!",
+                MessageBox.Show("30-day trial started successfully!",
                     "Trial Started", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
