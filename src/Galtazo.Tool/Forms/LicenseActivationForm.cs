@@ -32,7 +32,7 @@ namespace Galtazo.Tool.Forms
             var headerLabel = new Label
             {
                 Text = "Galtazo Tool License Activation",
-                Font = new System.Drawing.Font("Calibari", 16, System.Drawing.FontStyle.Bold),
+                Font = new System.Drawing.Font("Calibri", 16, System.Drawing.FontStyle.Bold),
                 Location = new System.Drawing.Point(0, 18),
                 Size = new System.Drawing.Size(546, 36),
                 TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
@@ -47,7 +47,7 @@ namespace Galtazo.Tool.Forms
                 Location = new System.Drawing.Point(30, 70),
                 Size = new System.Drawing.Size(140, 28),
                 TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
-                Font = new System.Drawing.Font("Calibari", 10, System.Drawing.FontStyle.Regular)
+                Font = new System.Drawing.Font("Calibri", 10, System.Drawing.FontStyle.Regular)
             };
             this.Controls.Add(fingerprintLabel);
 
@@ -59,7 +59,7 @@ namespace Galtazo.Tool.Forms
                 ReadOnly = true,
                 BackColor = System.Drawing.Color.White,
                 BorderStyle = BorderStyle.FixedSingle,
-                Font = new System.Drawing.Font("Calibari", 10),
+                Font = new System.Drawing.Font("Calibri", 10),
                 Text = LicenseManager.GetHardwareFingerprint()
             };
             this.Controls.Add(fingerprintTextBox);
@@ -71,7 +71,7 @@ namespace Galtazo.Tool.Forms
                 Size = new System.Drawing.Size(63, 28),
                 BackColor = System.Drawing.Color.FromArgb(232, 240, 254),
                 FlatStyle = FlatStyle.Flat,
-                Font = new System.Drawing.Font("Calibari", 9, System.Drawing.FontStyle.Bold),
+                Font = new System.Drawing.Font("Calibri", 9, System.Drawing.FontStyle.Bold),
                 ForeColor = System.Drawing.Color.FromArgb(26, 35, 126),
                 FlatAppearance = { BorderSize = 0 }
             };
@@ -88,7 +88,7 @@ namespace Galtazo.Tool.Forms
                 Location = new System.Drawing.Point(30, 120),
                 Size = new System.Drawing.Size(140, 28),
                 TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
-                Font = new System.Drawing.Font("Calibari", 10, System.Drawing.FontStyle.Regular)
+                Font = new System.Drawing.Font("Calibri", 10, System.Drawing.FontStyle.Regular)
             };
             this.Controls.Add(licenseLabel);
 
@@ -97,7 +97,7 @@ namespace Galtazo.Tool.Forms
                 Name = "LicenseTextBox",
                 Location = new System.Drawing.Point(189, 120),
                 Size = new System.Drawing.Size(241, 28), // match width with fingerprint textbox
-                Font = new System.Drawing.Font("Calibari", 10),
+                Font = new System.Drawing.Font("Calibri", 10),
                 BorderStyle = BorderStyle.FixedSingle,
                 BackColor = System.Drawing.Color.White
             };
@@ -111,7 +111,7 @@ namespace Galtazo.Tool.Forms
                 Size = new System.Drawing.Size(472, 40),
                 TextAlign = System.Drawing.ContentAlignment.TopLeft,
                 ForeColor = System.Drawing.Color.Red,
-                Font = new System.Drawing.Font("Calibari", 9, System.Drawing.FontStyle.Regular)
+                Font = new System.Drawing.Font("Calibri", 9, System.Drawing.FontStyle.Regular)
             };
             this.Controls.Add(statusLabel);
 
@@ -121,7 +121,7 @@ namespace Galtazo.Tool.Forms
                 Text = "Current License Information",
                 Location = new System.Drawing.Point(30, 210),
                 Size = new System.Drawing.Size(472, 90),   // width minus left/right margin
-                Font = new System.Drawing.Font("Calibari", 10, System.Drawing.FontStyle.Bold),
+                Font = new System.Drawing.Font("Calibri", 10, System.Drawing.FontStyle.Bold),
                 BackColor = System.Drawing.Color.White,
                 ForeColor = System.Drawing.Color.FromArgb(26, 35, 126)
             };
@@ -132,7 +132,7 @@ namespace Galtazo.Tool.Forms
                 Location = new System.Drawing.Point(10, 25),
                 Size = new System.Drawing.Size(452, 55),
                 TextAlign = System.Drawing.ContentAlignment.TopLeft,
-                Font = new System.Drawing.Font("Calibari", 9, System.Drawing.FontStyle.Regular),
+                Font = new System.Drawing.Font("Calibri", 9, System.Drawing.FontStyle.Regular),
                 ForeColor = System.Drawing.Color.Black,
                 BackColor = System.Drawing.Color.White
             };
@@ -154,7 +154,7 @@ namespace Galtazo.Tool.Forms
                 BackColor = System.Drawing.Color.FromArgb(0, 200, 83),
                 ForeColor = System.Drawing.Color.White,
                 FlatStyle = FlatStyle.Flat,
-                Font = new System.Drawing.Font("Calibari", 10, System.Drawing.FontStyle.Bold),
+                Font = new System.Drawing.Font("Calibri", 10, System.Drawing.FontStyle.Bold),
                 FlatAppearance = { BorderSize = 0 }
             };
             startTrialButton.Click += StartTrialButton_Click;
@@ -168,7 +168,7 @@ namespace Galtazo.Tool.Forms
                 BackColor = System.Drawing.Color.FromArgb(33, 150, 243),
                 ForeColor = System.Drawing.Color.White,
                 FlatStyle = FlatStyle.Flat,
-                Font = new System.Drawing.Font("Calibari", 10, System.Drawing.FontStyle.Bold),
+                Font = new System.Drawing.Font("Calibri", 10, System.Drawing.FontStyle.Bold),
                 FlatAppearance = { BorderSize = 0 }
             };
             activateButton.Click += ActivateButton_Click;
@@ -183,7 +183,7 @@ namespace Galtazo.Tool.Forms
                 BackColor = System.Drawing.Color.FromArgb(229, 57, 53),
                 ForeColor = System.Drawing.Color.White,
                 FlatStyle = FlatStyle.Flat,
-                Font = new System.Drawing.Font("Calibari", 10, System.Drawing.FontStyle.Bold),
+                Font = new System.Drawing.Font("Calibri", 10, System.Drawing.FontStyle.Bold),
                 FlatAppearance = { BorderSize = 0 }
             };
             deactivateButton.Click += DeactivateButton_Click;
@@ -196,7 +196,7 @@ namespace Galtazo.Tool.Forms
                 Location = new System.Drawing.Point(30, 370),
                 Size = new System.Drawing.Size(262, 24),
                 LinkColor = System.Drawing.Color.FromArgb(33, 150, 243),
-                Font = new System.Drawing.Font("Calibari", 11, System.Drawing.FontStyle.Underline),
+                Font = new System.Drawing.Font("Calibri", 11, System.Drawing.FontStyle.Underline),
                 AutoSize = true
             };
             buyLinkLabel.Click += BuyLink_Click;
@@ -207,7 +207,7 @@ namespace Galtazo.Tool.Forms
                 Text = "For support or questions, contact: support@vendor.example",
                 Location = new System.Drawing.Point(30, 410),
                 Size = new System.Drawing.Size(472, 22),
-                Font = new System.Drawing.Font("Calibari", 9, System.Drawing.FontStyle.Italic),
+                Font = new System.Drawing.Font("Calibri", 9, System.Drawing.FontStyle.Italic),
                 ForeColor = System.Drawing.Color.FromArgb(80, 80, 80),
                 TextAlign = System.Drawing.ContentAlignment.MiddleLeft
             };
